@@ -4,15 +4,18 @@ using System.Xml.Serialization;
 
 namespace WELBENIX
 {
-    /// <summary>
-    /// Explicit values fix each member's numeric form, which XML serialization does not use.
-    /// </summary>
-    public enum EncoderType
+    public class ED4
     {
-        None = 0, Analog = 1, PWM = 2, Quadrature = 3
-    }
-    public enum OverflowConfig
-    {
-        None = 0, Wrap = 1, Hold = 2, Blink = 3
+        /// <summary>
+        /// Explicit values fix each member's numeric form, which XML serialization does not use.
+        /// </summary>
+        public enum EncoderType
+        {
+            None = 0, Analog = 1, PWM = 2, Quadrature = 3
+        }
+        public enum OverflowConfig
+        {
+            None = 0, Wrap = 1, Hold = 2, Blink = 3
+        }
     }
 }
