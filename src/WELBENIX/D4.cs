@@ -4,6 +4,9 @@ using System.Xml.Serialization;
 
 namespace WELBENIX
 {
+    /// <summary>
+    /// An ED4 device. Its ToString() text is the name its panel settings are stored under.
+    /// </summary>
     public class ED4
     {
         /// <summary>
