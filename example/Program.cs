@@ -34,8 +34,7 @@ namespace Example
             HID_USB hid = new HID_USB();
             try
             {
-                // LoadHexFile gives true for a missing file, with nothing loaded.
-                if (!Step("LoadHexFile", File.Exists(hexFile) && hid.LoadHexFile(hexFile))
+                if (!Step("LoadHexFile", hid.LoadHexFile(hexFile))
                     || !Step("GetUSBDevices", hid.GetUSBDevices()))
                 {
                     return false;

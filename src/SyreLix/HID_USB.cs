@@ -109,13 +109,13 @@ namespace SyreLix
 
         /// <summary>
         /// Each line starting with ':' is kept as text and as bytes decoded from hex pairs, so
-        /// ":0400..." gives length 0x04 first. A missing file returns true with nothing loaded. The
-        /// first other line stops reading and returns false, keeping the lines before it. The lists
-        /// are never cleared, so a second call appends.
+        /// ":0400..." gives length 0x04 first. Empty lines are skipped, and a missing file returns
+        /// false. The first other line stops reading and returns false, keeping the lines before it.
+        /// The lists are never cleared, so a second call appends.
         /// </summary>
         public bool LoadHexFile(string filePath)
         {
-            bool readSuccess = true;
+            bool readSuccess = File.Exists(filePath);
             HexTotalLines = 0;
             if (File.Exists(filePath))
             {
@@ -126,6 +126,10 @@ namespace SyreLix
                 {
                     while ((line = reader.ReadLine()) != null)
                     {
+                        if (line.Length == 0)
+                        {
+                            continue;
+                        }
                         if (line[0] == ':')
                         {
                             HexFileString.Add(line);
@@ -208,7 +212,8 @@ namespace SyreLix
                         // the rest. Callers must leave two spare bytes at the end.
                         AppendCRC(ref bytesToSend);
                         int msgSize = bytesToSend.Length;
-                        transferBuffer = new byte[MAX_TRANSFER_BUFFER_SIZE];
+                        // Room for SOH, every byte escaped and EOT, in whole 64-byte reports.
+                        transferBuffer = new byte[(2 * msgSize + 2 + MAX_BUFFER_SIZE - 1) / MAX_BUFFER_SIZE * MAX_BUFFER_SIZE];
 
                         writeIndex = 0;
                         transferBuffer[writeIndex++] = SOH; //start of frame
@@ -263,7 +268,7 @@ namespace SyreLix
                 }
                 finally
                 {
-                    if (closeStream)
+                    if (closeStream && mHidStream != null)
                     {
                         mHidStream.Close();
                         mHidStream = null;
@@ -311,7 +316,7 @@ namespace SyreLix
                 }
                 finally
                 {
-                    if (closeStream)
+                    if (closeStream && mHidStream != null)
                     {
                         mHidStream.Close();
                         mHidStream = null;
@@ -585,9 +590,9 @@ namespace SyreLix
 
                     case EXT_SEG_ADRESS_RECORD:				// Extended Segment Address Record
                         {
-                            // Data bytes 12 34 give 0x123400. Setting one base clears the other,
-                            // so only one applies at a time.
-                            hexRecord.ExtSegAddress = ((uint)hexRecord.Data[0] << 16) & 0x00ff0000 | ((uint)hexRecord.Data[1] << 8) & 0x0000ff00;
+                            // The segment times 16: data bytes 12 34 give 0x12340. Setting one base
+                            // clears the other, so only one applies at a time.
+                            hexRecord.ExtSegAddress = ((uint)hexRecord.Data[0] << 12) & 0x000ff000 | ((uint)hexRecord.Data[1] << 4) & 0x00000ff0;
                             hexRecord.ExtLinAddress = 0;
                             break;
                         }

@@ -60,11 +60,11 @@ namespace WELBENIX
         /// <summary>
         /// The preset value that will be written to the EncoderCount register on channel 1.
         /// </summary>
-        public bool PresetValue1 { get; set; }
+        public int PresetValue1 { get; set; }
         /// <summary>
         /// The preset value that will be written to the EncoderCount register on channel 2.
         /// </summary>
-        public bool PresetValue2 { get; set; }
+        public int PresetValue2 { get; set; }
         /// <summary>
         /// The velocity filter value on channel 1.
         /// </summary>
@@ -108,59 +108,59 @@ namespace WELBENIX
         /// <summary>
         /// The value of Low Value Setpoint on channel 1.
         /// </summary>
-        public bool LowValueSetpoint1 { get; set; }
+        public int LowValueSetpoint1 { get; set; }
         /// <summary>
         /// The value of Low Value Setpoint on channel 2.
         /// </summary>
-        public bool LowValueSetpoint2 { get; set; }
+        public int LowValueSetpoint2 { get; set; }
         /// <summary>
         /// The value of High Value Setpoint on channel 1.
         /// </summary>
-        public bool HighValueSetpoint1 { get; set; }
+        public int HighValueSetpoint1 { get; set; }
         /// <summary>
         /// The value of High Value Setpoint on channel 2.
         /// </summary>
-        public bool HighValueSetpoint2 { get; set; }
+        public int HighValueSetpoint2 { get; set; }
         /// <summary>
         /// The value of Match Value Setpoint on channel 1.
         /// </summary>
-        public bool MatchValueSetpoint1 { get; set; }
+        public int MatchValueSetpoint1 { get; set; }
         /// <summary>
         /// The value of Match Value Setpoint on channel 2.
         /// </summary>
-        public bool MatchValueSetpoint2 { get; set; }
+        public int MatchValueSetpoint2 { get; set; }
         /// <summary>
         /// The low value display limit on channel 1.
         /// </summary>
-        public bool LowValueDisplayLimit1 { get; set; }
+        public double LowValueDisplayLimit1 { get; set; }
         /// <summary>
         /// The low value display limit on channel 2.
         /// </summary>
-        public bool LowValueDisplayLimit2 { get; set; }
+        public double LowValueDisplayLimit2 { get; set; }
         /// <summary>
         /// The high value display limit on channel 1.
         /// </summary>
-        public bool HighValueDisplayLimit1 { get; set; }
+        public double HighValueDisplayLimit1 { get; set; }
         /// <summary>
         /// The high value display limit on channel 2.
         /// </summary>
-        public bool HighValueDisplayLimit2 { get; set; }
+        public double HighValueDisplayLimit2 { get; set; }
         /// <summary>
         /// The string to display under the Encoder value on channel 1.
         /// </summary>
-        public bool Displayunits1 { get; set; }
+        public string Displayunits1 { get; set; }
         /// <summary>
         /// The string to display under the Encoder value on channel 2.
         /// </summary>
-        public bool Displayunits2 { get; set; }
+        public string Displayunits2 { get; set; }
         /// <summary>
         /// The Scale factor value on channel 1.
         /// </summary>
-        public bool ScaleFactor1 { get; set; }
+        public double ScaleFactor1 { get; set; }
         /// <summary>
         /// The Scale factor value on channel 2.
         /// </summary>
-        public bool ScaleFactor2 { get; set; }
+        public double ScaleFactor2 { get; set; }
 
         /// <summary>
         /// The maximum value that the dial will rotate.  This value can be changed to a larger value to slow down the sensitivity of the dial.

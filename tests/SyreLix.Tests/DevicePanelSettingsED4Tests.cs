@@ -44,6 +44,10 @@ namespace SyreLix.Tests
             settings.DialMaxValue = 2000;
             settings.ShowIO = false;
             settings.FirmwareDownloadPath = "/tmp/firmware.hex";
+            settings.PresetValue1 = 100000;
+            settings.LowValueSetpoint2 = -250;
+            settings.HighValueDisplayLimit1 = 99.5;
+            settings.ScaleFactor2 = 0.0254;
 
             Assert.True(settings.XmlWrite(ed4));
             DevicePanelSettingsED4 read = DevicePanelSettingsED4.XmlRead(ed4);
@@ -54,6 +58,10 @@ namespace SyreLix.Tests
             Assert.Equal(2000u, read.DialMaxValue);
             Assert.False(read.ShowIO);
             Assert.Equal("/tmp/firmware.hex", read.FirmwareDownloadPath);
+            Assert.Equal(100000, read.PresetValue1);
+            Assert.Equal(-250, read.LowValueSetpoint2);
+            Assert.Equal(99.5, read.HighValueDisplayLimit1);
+            Assert.Equal(0.0254, read.ScaleFactor2);
             Assert.Equal(1000, read.MotorJogRate);
             Assert.True(read.ShowDial);
         }

@@ -35,15 +35,15 @@ namespace SyreLix.Tests
         }
 
         /// <summary>
-        /// An extended linear address record, 12 data records (two batches) holding the frame
-        /// bytes SOH, EOT and DLE, and the end-of-file record.
+        /// An extended address record of the given type and base, data records holding the frame
+        /// bytes SOH, EOT and DLE (12 of 16 bytes make two batches), and the end-of-file record.
         /// </summary>
-        private HID_USB LoadFirmware()
+        private HID_USB LoadFirmware(byte baseType = 4, byte baseHigh = 0x00, byte baseLow = 0x01, int records = 12, int length = 16)
         {
-            List<string> lines = new List<string> { Record(4, 0, 0x00, 0x01) };
-            for (int i = 0; i < 12; i++)
+            List<string> lines = new List<string> { Record(baseType, 0, baseHigh, baseLow) };
+            for (int i = 0; i < records; i++)
             {
-                lines.Add(Record(0, i * 16, Enumerable.Range(i, 16).Select(b => (byte)b).ToArray()));
+                lines.Add(Record(0, i * length, Enumerable.Range(i, length).Select(b => (byte)b).ToArray()));
             }
             lines.Add(Record(1, 0));
             File.WriteAllLines(hexFile, lines);
@@ -53,10 +53,17 @@ namespace SyreLix.Tests
             return hid;
         }
 
-        [Fact]
-        public void FirmwareUpdateProgramsVerifiesAndLaunches()
+        /// <summary>
+        /// A linear base; a segment base, which is the segment times 16; and four 240-byte records,
+        /// one batch whose frame passes 1000 bytes.
+        /// </summary>
+        [Theory]
+        [InlineData(4, 0x00, 0x01, 12, 16)]
+        [InlineData(2, 0x10, 0x00, 12, 16)]
+        [InlineData(4, 0x00, 0x00, 4, 240)]
+        public void FirmwareUpdateProgramsVerifiesAndLaunches(byte baseType, byte baseHigh, byte baseLow, int records, int length)
         {
-            HID_USB hid = LoadFirmware();
+            HID_USB hid = LoadFirmware(baseType, baseHigh, baseLow, records, length);
 
             Assert.True(hid.GetUSBDevices());
             hid.EraseFlashCommand();
