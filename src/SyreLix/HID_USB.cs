@@ -117,7 +117,7 @@ namespace SyreLix
         {
             bool readSuccess = File.Exists(filePath);
             HexTotalLines = 0;
-            if (File.Exists(filePath))
+            if (readSuccess)
             {
                 string line = string.Empty;
                 ASCIIEncoding ascii = new ASCIIEncoding();
