@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using System.Windows;
-using System.Windows.Forms;
-using System.Management;
 
 namespace SyreLix
 {

@@ -1,6 +1,3 @@
-using System.Linq;
-using System.Text;
-using System.Windows.Forms;
 using SyreLix;
 using System.Xml.Serialization;
 using System.ComponentModel;

@@ -1,7 +1,3 @@
-using System.Windows.Forms;
-using SyreLix;
-using System.Xml.Serialization;
-
 namespace WELBENIX
 {
     /// <summary>

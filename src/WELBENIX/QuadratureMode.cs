@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-
 namespace WELBENIX
 {
     /// <summary>
