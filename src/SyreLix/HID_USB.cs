@@ -48,8 +48,6 @@ namespace SyreLix
         /// </summary>
         private byte[] VirtualFlash = new byte[5 * MB]; //5 megabytes.
 
-        // slab of constants declaration
-        //////////////////////////////////////////////////  
         const int CMD_READ_BOOT_INFO    = 0x01;
         const int CMD_ERASE_FLASH       = 0x02;
         const int CMD_PROGRAM_FLASH     = 0x03;
@@ -66,8 +64,6 @@ namespace SyreLix
         const int MAX_BUFFER_SIZE = 64;
         const int MAX_TRANSFER_BUFFER_SIZE = 1000;
         const int MAX_READ_BUFFER_SIZE = 255;
-        //////////////////////////////////////////////////
-        // end of slab
 
         List<String> HexFileString = new List<string>();
         List<byte[]> HexFileByteArray = new List<byte[]>();
