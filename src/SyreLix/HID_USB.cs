@@ -233,7 +233,7 @@ namespace SyreLix
                         while (loopCount > 0)
                         {
                             //set writeBuffer to all 0xff
-                            for (int i = 0; i < 65; i++)
+                            for (int i = 0; i < writeBuffer.Length; i++)
                             {
                                 writeBuffer[i] = 0xff;
                             }
@@ -463,8 +463,8 @@ namespace SyreLix
         /// </summary>
         public void LaunchApplication()
         {
-            // Evaluates to 3: the command byte plus two bytes for the CRC.
-            byte[] message = new byte[MAX_BUFFER_SIZE - (MAX_BUFFER_SIZE - 3)];
+            // The command byte plus two bytes for the CRC.
+            byte[] message = new byte[3];
             message[0] = CMD_LAUNCH_APP;
             Send(message, true); //close stream to allow for re-enumeration
             Thread.Sleep(100);
@@ -480,7 +480,7 @@ namespace SyreLix
         public bool VerifyFlashCommand()
         {
             bool verifySuccess = false;
-            byte[] message = new byte[MAX_BUFFER_SIZE - (MAX_BUFFER_SIZE - 13)];
+            byte[] message = new byte[13];
             int index = 0;
             uint StartAddress;
             uint ProgramLength;
@@ -645,7 +645,7 @@ namespace SyreLix
         public void EraseFlashCommand()
         {
             //Call Flash Erase on the USB device
-            byte[] message = new byte[MAX_BUFFER_SIZE - (MAX_BUFFER_SIZE - 3)];
+            byte[] message = new byte[3];
 
             message[0] = CMD_ERASE_FLASH;
 
