@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.IO;
 using System.Threading;
 using System.Linq;
@@ -115,7 +114,6 @@ namespace SyreLix
             if (readSuccess)
             {
                 string line = string.Empty;
-                ASCIIEncoding ascii = new ASCIIEncoding();
                 byte[] bytes = null;
                 using (StreamReader reader = new StreamReader(filePath))
                 {
@@ -427,8 +425,6 @@ namespace SyreLix
             }
 
             mHidDevice = DeviceList.Local.GetHidDeviceOrNull(VID, PID);
-
-            List<HidDevice> dev_list = DeviceList.Local.GetHidDevices(VID, PID).ToList();
 
             if ((mHidDevice != null))
             {
