@@ -36,7 +36,7 @@ namespace SyreLix
         //hex file record types
         const int DATA_RECORD = 0;
         const int END_OF_FILE_RECORD = 1;
-        const int EXT_SEG_ADRESS_RECORD = 2;
+        const int EXT_SEG_ADDRESS_RECORD = 2;
         const int EXT_LIN_ADDRESS_RECORD = 4;
         
         int HexTotalLines = 0;
@@ -368,15 +368,15 @@ namespace SyreLix
 
                             // The copy keeps the received CRC at its end; CalculateCRC skips those
                             // two bytes, so the results are comparable.
-                            byte[] messageWoCRC = new byte[readDataLen];
+                            byte[] messageWithCRC = new byte[readDataLen];
                             byte[] calculatedCRC;
 
                             for (int j = 0; j < readDataLen; j++)
                             {
-                                messageWoCRC[j] = readBuffer[j];
+                                messageWithCRC[j] = readBuffer[j];
                             }
 
-                            CalculateCRC(messageWoCRC, out calculatedCRC);
+                            CalculateCRC(messageWithCRC, out calculatedCRC);
 
                             // A frame needs at least one byte besides the CRC to count.
                             if (readDataLen > 2 && incomingCRC.SequenceEqual(calculatedCRC))
@@ -535,16 +535,16 @@ namespace SyreLix
             hexRecord.MinAddress = 0xFFFFFFFF; //Hex minimum address
 
             //fill memory and determine page boundaries.
-            foreach (byte[] chkSum in HexFileByteArray)
+            foreach (byte[] record in HexFileByteArray)
             {
                 // Record layout: [0] length, [1..2] address big-endian, [3] type, [4..] data, then
                 // the checksum, which is not checked here.
-                hexRecord.RecDataLen = chkSum[0];
-                hexRecord.RecType = chkSum[3];
+                hexRecord.RecDataLen = record[0];
+                hexRecord.RecType = record[3];
                 hexRecord.Data = new byte[hexRecord.RecDataLen];
                 for (int i = 0; i < hexRecord.RecDataLen; i++)
                 {
-                    hexRecord.Data[i] = chkSum[4 + i]; //the actual data
+                    hexRecord.Data[i] = record[4 + i]; //the actual data
                 }
 
                 switch (hexRecord.RecType)
@@ -553,7 +553,7 @@ namespace SyreLix
                         {
                             // Adds the 16-bit offset to whichever base was set last. A linear base
                             // of 0x10000 and offset 0x0200 give 0x10200.
-                            hexRecord.Address = ((uint)(((uint)chkSum[1] << 8) & 0x0000ff00) | ((uint)chkSum[2] & 0x000000ff)) & 0x0000FFFF;
+                            hexRecord.Address = ((uint)(((uint)record[1] << 8) & 0x0000ff00) | ((uint)record[2] & 0x000000ff)) & 0x0000FFFF;
                             hexRecord.Address += (hexRecord.ExtLinAddress + hexRecord.ExtSegAddress);
                             uint programStart = hexRecord.Address;
 
@@ -579,7 +579,7 @@ namespace SyreLix
                             break;
                         }
 
-                    case EXT_SEG_ADRESS_RECORD:				// Extended Segment Address Record
+                    case EXT_SEG_ADDRESS_RECORD:				// Extended Segment Address Record
                         {
                             // The segment times 16: data bytes 12 34 give 0x12340. Setting one base
                             // clears the other, so only one applies at a time.
@@ -662,7 +662,7 @@ namespace SyreLix
             try
             {
                 int toSend = HexFileByteArray.Count;
-                List<byte[]> temp = new List<byte[]>();
+                List<byte[]> recordsToSend = new List<byte[]>();
                 int pageCount = 0;
                 int bytesToSend = 0;
 
@@ -672,7 +672,7 @@ namespace SyreLix
                     // the next one.
                     if ((bytesToSend + HexFileByteArray[i].Length) > MAX_TRANSFER_BUFFER_SIZE - 5)
                     {
-                        BuildAndSendFirmwarePacket(ref temp, ref bytesToSend, ref pageCount);
+                        BuildAndSendFirmwarePacket(ref recordsToSend, ref bytesToSend, ref pageCount);
                     }
 
                     pageCount++;
@@ -680,13 +680,13 @@ namespace SyreLix
                     // message.
                     firmwarePacketCount++;
 
-                    temp.Add(HexFileByteArray[i]);
+                    recordsToSend.Add(HexFileByteArray[i]);
                     bytesToSend = bytesToSend + HexFileByteArray[i].Length;
 
                     // The last record flushes whatever remains, so nothing stays queued.
                     if (pageCount == 10 || i == (toSend - 1))
                     {
-                        BuildAndSendFirmwarePacket(ref temp, ref bytesToSend, ref pageCount);
+                        BuildAndSendFirmwarePacket(ref recordsToSend, ref bytesToSend, ref pageCount);
                     }
 
                 }
