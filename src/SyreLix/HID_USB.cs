@@ -553,7 +553,7 @@ namespace SyreLix
                         {
                             // Adds the 16-bit offset to whichever base was set last. A linear base
                             // of 0x10000 and offset 0x0200 give 0x10200.
-                            hexRecord.Address = ((uint)(((uint)record[1] << 8) & 0x0000ff00) | ((uint)record[2] & 0x000000ff)) & 0x0000FFFF;
+                            hexRecord.Address = (uint)(record[1] << 8 | record[2]);
                             hexRecord.Address += (hexRecord.ExtLinAddress + hexRecord.ExtSegAddress);
                             uint programStart = hexRecord.Address;
 
@@ -583,14 +583,14 @@ namespace SyreLix
                         {
                             // The segment times 16: data bytes 12 34 give 0x12340. Setting one base
                             // clears the other, so only one applies at a time.
-                            hexRecord.ExtSegAddress = ((uint)hexRecord.Data[0] << 12) & 0x000ff000 | ((uint)hexRecord.Data[1] << 4) & 0x00000ff0;
+                            hexRecord.ExtSegAddress = (uint)(hexRecord.Data[0] << 12 | hexRecord.Data[1] << 4);
                             hexRecord.ExtLinAddress = 0;
                             break;
                         }
                     case EXT_LIN_ADDRESS_RECORD:				// Extended Linear Address Record
                         {
                             // Data bytes 00 01 give 0x00010000.
-                            hexRecord.ExtLinAddress = (uint)(hexRecord.Data[0] << 24 & 0xff000000) | ((uint)hexRecord.Data[1] << 16 & 0x00ff0000);
+                            hexRecord.ExtLinAddress = (uint)hexRecord.Data[0] << 24 | (uint)hexRecord.Data[1] << 16;
                             hexRecord.ExtSegAddress = 0;
                             break;
                         }
