@@ -78,16 +78,16 @@ namespace SyreLix
             int len = stringBuilder.Length;
             byte b = 0x00;
             byte[] result = new byte[len];
-            byte[] asciiEnodingResult = new byte[1];
+            byte[] asciiEncodingResult = new byte[1];
             string tmpStr = stringBuilder.ToString();
 
             for (int i = 0; i < len; i++)
             {
-                Encoding.ASCII.GetBytes(tmpStr, i, 1, asciiEnodingResult, 0);
+                Encoding.ASCII.GetBytes(tmpStr, i, 1, asciiEncodingResult, 0);
 
                 // ASCII encoding turns every non-ASCII char into '?' (0x3F), so checking the
                 // source char keeps a real '?' apart from a failed one.
-                if (asciiEnodingResult[0] == (byte)0x3F && stringBuilder[i] != '?')
+                if (asciiEncodingResult[0] == 0x3F && stringBuilder[i] != '?')
                 {
                     if (ED4ExtendedASCII.GetExtendedByte(stringBuilder[i], ref b))
                     {
@@ -102,7 +102,7 @@ namespace SyreLix
                 }
                 else
                 {
-                    result[i] = asciiEnodingResult[0];
+                    result[i] = asciiEncodingResult[0];
                 }
             }
 
@@ -115,7 +115,7 @@ namespace SyreLix
                  where ascii.Character == c
                  select ascii.Data).FirstOrDefault();
 
-            return (b != (byte)0);
+            return (b != 0);
         }
 
         /// <summary>
